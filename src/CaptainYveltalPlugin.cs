@@ -1,17 +1,11 @@
 using BepInEx;
-using BepInEx.Configuration;
-using EntityStates;
-using RoR2.ContentManagement;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.IO;
-using RoR2.UI;
 using System.Reflection;
 using Path = System.IO.Path;
-using RoR2.Items;
-using EntityStates.Loader;
 using BepInEx.Logging;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering;
@@ -20,7 +14,6 @@ using MonoMod.RuntimeDetour.HookGen;
 using System.Collections;
 using System.Linq;
 using DynamicSkinBuilder;
-using RoR2.CharacterAI;
 using static RuneFoxMods.Utils;
 
 namespace CaptainYveltal
