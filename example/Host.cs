@@ -9,7 +9,7 @@ namespace Example
 {
 	public static class Host
 	{
-		public static readonly string[] BoneNames = { "base", "pelvis", "stomach", "chest", "neck", "head" };
+		private static readonly string[] BoneNames = { "base", "pelvis", "stomach", "chest", "neck", "head" };
 
 		public static Language Language { get; } = new Language();
 
