@@ -56,6 +56,14 @@ namespace CaptainYveltal
 				if (prefab == null)
 					UnityEngine.Debug.LogWarning("Asset at " + PrefabPath + " was not loaded");
 			}
+
+			/// <summary>
+			/// A copy whose runtime variables belong to the one model object it is applied to
+			/// </summary>
+			public Modification CopyForModel()
+			{
+				return (Modification)MemberwiseClone();
+			}
 		}
 
 		//skin mods that have been applied to our current model
@@ -205,7 +213,8 @@ namespace CaptainYveltal
 		{
 
 			// Each skin gets its own Modification objects even when the prefab is shared, because
-			// the runtime fields (instance, bone range, colliders) are written per Modification.
+			// the runtime fields (instance, bone range, colliders) are written per Modification;
+			// each model object they are applied to gets its own copy.
 			YveltalCaptainSkinTail1Modification = new Modification("Tail1.prefab", "pelvis", "CaptainBody", "GARRANEX_SKIN_YVELTALCAPTAINSKIN_NAME", true, assetBundle); //Make sure Tail1 is there
 			YveltalCaptainSkinFeelerA1Modification = new Modification("FeelerA1.prefab", "neck", "CaptainBody", "GARRANEX_SKIN_YVELTALCAPTAINSKIN_NAME", true, assetBundle); //Make sure FeelerA1 is there
 			YveltalCaptainShinySkinTail1Modification = new Modification("Tail1.prefab", "pelvis", "CaptainBody", "GARRANEX_SKIN_YVELTALCAPTAINSHINYSKIN_NAME", true, assetBundle); //Make sure Tail1 is there
@@ -612,7 +621,7 @@ namespace CaptainYveltal
 			foreach (var modification in ModificationList)
 			{
 				if (modification.parentSkinToken == skindef.nameToken)
-					ApplyModification(modelObject, characterModel, modification, modifications);
+					ApplyModification(modelObject, characterModel, modification.CopyForModel(), modifications);
 			}
 		}
 

@@ -104,6 +104,9 @@ namespace Tests
 			Skins[2].Apply(model);
 			var tail = Accessory(pelvis, "Tail1");
 			var dynamicBone = tail.GetComponent<DynamicBone>();
+			var other = Model(Host.BuildCaptainBody());
+			Skins[2].Apply(other);
+			var otherBones = other.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones;
 
 			Skins[0].Apply(model);
 
@@ -113,6 +116,8 @@ namespace Tests
 			Assert.All(renderers, renderer => Assert.Equal(bones, renderer.bones));
 			Skins[1].Apply(model);
 			Accessory(pelvis, "Tail1");
+			Assert.Equal(otherBones, other.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones);
+			Accessory(otherBones.Single(bone => bone.name == "pelvis"), "Tail1");
 		}
 
 		[Fact]
