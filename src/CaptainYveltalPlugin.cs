@@ -133,14 +133,14 @@ namespace CaptainYveltal
 			public float m_Radius;
 			public float m_Height;
 
-			public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float heaight)
+			public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float height)
 			{
 				m_parent_name = parent_name;
 				m_Direction = direction;
 				m_Center = Center;
 				m_Bound = bound;
 				m_Radius = radius;
-				m_Height = heaight;
+				m_Height = height;
 			}
 		}
 	   
@@ -645,7 +645,7 @@ namespace CaptainYveltal
 				// The bone list is taken from the first base renderer only, and the result is
 				// written back to all base renderers.
 				var bonelist = baseRenderers[0].bones.ToList(); //assume all renderers have the same bones
-				var index = DynamicSkinHelpers.FindBoneIndex2(parent, bonelist);
+				var index = DynamicSkinHelpers.FindBoneIndex(parent, bonelist);
 				var boneExtension = DynamicSkinHelpers.BoneArrayBuilder(modification.instance.transform);
 
 				// The accessory's bones are inserted at the parent bone's position. The index and
@@ -725,11 +725,11 @@ namespace CaptainYveltal
 				DB.m_Exclusions = new List<Transform>(); //initialize just in case there are no exclusions
 				// Exclusion names that can't be found are logged and skipped rather than failing
 				// the whole accessory.
-				foreach (var exlusionString in modification.dynamicBoneData.m_Exclusions)
+				foreach (var exclusionString in modification.dynamicBoneData.m_Exclusions)
 				{
-					var temp = FindChildInTree(DBRoot, exlusionString);
-					if (temp != null)
-						DB.m_Exclusions.Add(temp);
+					var exclusion = FindChildInTree(DBRoot, exclusionString);
+					if (exclusion != null)
+						DB.m_Exclusions.Add(exclusion);
 					else
 						UnityEngine.Debug.LogWarning("Tried to exclude a transform that could not be found");
 				}
@@ -748,7 +748,7 @@ namespace CaptainYveltal
 				// infos and 2 new renderers the length becomes 7, and renderers 0 and 1 go into
 				// slots 5 and 6.
 				var rendererCounter = renderers.Length;
-				foreach (var asdf in renderers)
+				foreach (var accessoryRenderer in renderers)
 				{
 					//Populate the new array with information
 					characterModel.baseRendererInfos[characterModel.baseRendererInfos.Length - rendererCounter] = new CharacterModel.RendererInfo()
@@ -756,7 +756,7 @@ namespace CaptainYveltal
 						renderer = renderers[renderers.Length - rendererCounter],
 						ignoreOverlays = false,
 						defaultShadowCastingMode = ShadowCastingMode.On,
-						defaultMaterial = asdf.sharedMaterial
+						defaultMaterial = accessoryRenderer.sharedMaterial
 					};
 					rendererCounter--;
 				}

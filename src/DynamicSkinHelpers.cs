@@ -23,7 +23,7 @@ namespace DynamicSkinBuilder
 		/// <summary>
 		/// The position of the bone in the list, -1 when it is not there
 		/// </summary>
-		public static int FindBoneIndex2(Transform bone, List<Transform> bones)
+		public static int FindBoneIndex(Transform bone, List<Transform> bones)
 		{
 			return bones.IndexOf(bone);
 		}
