@@ -153,7 +153,7 @@ namespace CaptainYveltal
 		Modification YveltalCaptainShinySkinFeelerA1Modification;
 		
 		//listing every modification
-		static List<CaptainYveltalPlugin.Modification> ModificationList = new List<Modification>();
+		static List<Modification> ModificationList = new List<Modification>();
 
 		//listing every skindef
 		public static Dictionary<string, SkinDef> SkinDefs = new Dictionary<string, SkinDef>();
@@ -535,7 +535,7 @@ namespace CaptainYveltal
 			try
 			{
 				//if the skin being applied is not one our skin defs, then remove existing modifications to the base body
-				if (!SkinDefs.TryGetValue(self.nameToken, out SkinDef unused))
+				if (!SkinDefs.ContainsKey(self.nameToken))
 				{
 					if (modifications != null)
 					{
@@ -625,9 +625,7 @@ namespace CaptainYveltal
 		/// <summary>Does the meat of the work to add a accessory to the appropriate modelObject</summary>
 		private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
 		{
-			string bodyname = modification.bodyname;
-			string parentname = modification.parentname;
-			var parent = FindChildInTree(modelObject.transform, parentname);
+			var parent = FindChildInTree(modelObject.transform, modification.parentname);
 			GameObject newInstance;
 			SkinnedMeshRenderer[] renderers;
 
@@ -797,9 +795,7 @@ namespace CaptainYveltal
 			GameObject.Destroy(modification.inst_dynamicBone);
 			GameObject.Destroy(modification.inst_armature);
 			GameObject.Destroy(modification.instance);
-			var temp = modifications.OtherModifications.Remove(modification);
-
-			if (temp == false)
+			if (!modifications.OtherModifications.Remove(modification))
 				InstanceLogger.LogError("Skin Modification was not removed");
 		}
 		#endregion Accessory Hooks
